@@ -74,7 +74,7 @@ namespace DALMEVEX
                 svrConterClientChlProps["name"] = m_ipcName + "toClt";
                 svrConterClientChlProps["portName"] = m_ipcName + "toClt";
                 svrConterClientChlProps["typeFilterLevel"] = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
-                svrChl = new System.Runtime.Remoting.Channels.Ipc.IpcServerChannel(svrConterClientChlProps, typeSink, null);
+                svrChl = new System.Runtime.Remoting.Channels.Ipc.IpcServerChannel(svrConterClientChlProps, typeSink);
                 //注册这个该服务器的通道
                 ChannelServices.RegisterChannel(svrChl, false);
                 //创建供服务器回调的本地对象

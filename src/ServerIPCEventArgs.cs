@@ -62,7 +62,7 @@ namespace DALMEVEX
                 hashtable["name"] = m_ipcName;
                 hashtable["portName"] = m_ipcName;
                 hashtable["typeFilterLevel"] = TypeFilterLevel.Low;
-                svrChl = new IpcServerChannel(hashtable, binFormat, null);
+                svrChl = new IpcServerChannel(hashtable, binFormat);
 
                 ChannelServices.RegisterChannel(svrChl);                                    //注册Channel
 
