@@ -101,9 +101,9 @@ namespace DALMEVEX.Tests
         [Fact]
         public void ClientConnects()
         {
+            Assert.False(m_client.Connect(m_name + "none"));       //连接之前试：连接之后本AppDomain已有"unix"通道
             ServerIPCEventArgs channel = Connect();
             Assert.Same(m_server.GetIPCEventArgsByIPCName(m_name), channel);
-            Assert.False(m_client.Connect(m_name + "none"));
         }
 
         [Fact]
