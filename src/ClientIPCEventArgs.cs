@@ -114,7 +114,8 @@ namespace DALMEVEX
         }
         private void ClientCanReceive()
         {
-            m_infoBuff.Enqueue(m_optDt1.Read);
+            lock (m_infoBuff)
+                m_infoBuff.Enqueue(m_optDt1.Read);
             if (OnReceiveEvent != null)
                 OnReceiveEvent(this);
         }
@@ -187,7 +188,8 @@ namespace DALMEVEX
                 m_buffOptMutex.WaitOne();//等待
                 try
                 {
-                    buff = m_infoBuff.Dequeue();
+                    lock (m_infoBuff)
+                        buff = m_infoBuff.Dequeue();
                 }
                 finally
                 {

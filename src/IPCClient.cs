@@ -109,7 +109,9 @@ namespace DALMEVEX
 
                 while (true)
                 {
+                    m_innerMutex.WaitOne();
                     threadParam = m_eventList.Dequeue();
+                    m_innerMutex.ReleaseMutex();
 
                     switch (threadParam.eventType)
                     {

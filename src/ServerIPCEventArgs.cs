@@ -144,7 +144,8 @@ namespace DALMEVEX
         /// </summary>
         public void ServerCanReceive()
         {
-            m_infoBuff.Enqueue(m_optDt.Read);
+            lock (m_infoBuff)
+                m_infoBuff.Enqueue(m_optDt.Read);
 
             if (OnReceive != null)
                 OnReceive(this);
@@ -173,7 +174,8 @@ namespace DALMEVEX
                     string.Format("unregister client channel success, ipcName is {0}", cltChl.ChannelName));
                 cltChl = null;
 
-                m_infoBuff.Clear();
+                lock (m_infoBuff)
+                    m_infoBuff.Clear();
 
             }
             catch (Exception error)
@@ -226,7 +228,8 @@ namespace DALMEVEX
             }
             catch (Exception err)
             {
-                m_infoBuff.Clear();
+                lock (m_infoBuff)
+                    m_infoBuff.Clear();
 
                 System.Diagnostics.Debug.WriteLine(
                     string.Format("Send Operation error, message is {0}, ipcname is {1}",
@@ -254,7 +257,8 @@ namespace DALMEVEX
                 m_buffOptMutex.WaitOne();
                 try
                 {
-                    buff = m_infoBuff.Dequeue();
+                    lock (m_infoBuff)
+                        buff = m_infoBuff.Dequeue();
                 }
                 finally
                 {
