@@ -128,7 +128,12 @@ namespace DALMEVEX
                 if (!m_bConnflg)
                     return;
                 //-------------------------------------------------------------
-                m_optDt.ClientDisconnectEvent(IPCName);
+                try
+                {
+                    m_optDt.ClientDisconnectEvent(IPCName);
+                }
+                catch
+                { }
                 //-------------------------------------------------------------
                 System.Runtime.Remoting.Channels.ChannelServices.UnregisterChannel(cltChl);
                 cltChl = null;

@@ -148,6 +148,9 @@ namespace DALMEVEX.Tests
         {
             Connect().IPCClientClose();
             Assert.Equal(0, m_client.Send("late"));
+            m_client.Close();                                       //服务端已不在，客户端也要注销自己的通道
+            Assert.True(m_server.CreateChannel(m_name));
+            Assert.True(m_client.Connect(m_name), "reconnect");
         }
     }
 }
