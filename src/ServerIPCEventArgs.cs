@@ -102,9 +102,13 @@ namespace DALMEVEX
             {
                 RemotingServices.Disconnect(m_optDt);
                 ChannelServices.UnregisterChannel(svrChl);
+                if (cltChl != null)                                 //客户端还连着时，注销向客户端发送的通道
+                    ChannelServices.UnregisterChannel(cltChl);
 
                 objRef = null;
                 svrChl = null;
+                cltChl = null;
+                m_optDt1 = null;
             }
             catch (Exception error)
             {
@@ -130,6 +134,8 @@ namespace DALMEVEX
             hashtable["name"] = m_ipcName + "toClt";                                        //建立用于向客户端发送指令的通道
             hashtable["typeFilterLevel"] = TypeFilterLevel.Full;
             hashtable["portName"] = m_ipcName + "toClt";
+            if (cltChl != null)                                                             //上次连接的通道还没有注销
+                ChannelServices.UnregisterChannel(cltChl);
             cltChl = new IpcClientChannel(hashtable, null);
             ChannelServices.RegisterChannel(cltChl);
 
