@@ -66,7 +66,7 @@ namespace DALMEVEX
             //创建通道
             cltArgs = new ClientIPCEventArgs(ipcName);
             cltArgs.OnReceiveEvent += new IPCCltEventArgsHandler(
-                srvArgs_OnReceive);
+                cltArgs_OnReceive);
             if (!cltArgs.InitialChannel())
             {
                 return false;
@@ -76,7 +76,7 @@ namespace DALMEVEX
             return true;
         }
 
-        private void srvArgs_OnReceive(ClientIPCEventArgs args)
+        private void cltArgs_OnReceive(ClientIPCEventArgs args)
         {
             m_innerMutex.WaitOne();
 
@@ -87,7 +87,7 @@ namespace DALMEVEX
 
             m_thdEvent.Set();                                   //线程事件开始
 
-            System.Diagnostics.Debug.WriteLine("IPCClient::srvArgs_OnReceive has been called");
+            System.Diagnostics.Debug.WriteLine("IPCClient::cltArgs_OnReceive has been called");
             m_innerMutex.ReleaseMutex();
         }
 
